@@ -27,7 +27,12 @@ public abstract class Host : IDisposable
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
-        if (parent == null) _made.Add(go);
+        return parent == null ? Track(go) : go;
+    }
+
+    protected GameObject Track(GameObject go)
+    {
+        _made.Add(go);
         return go;
     }
 

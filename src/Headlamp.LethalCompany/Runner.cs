@@ -1,0 +1,8 @@
+using GameNetcodeStuff;
+
+namespace Headlamp;
+
+internal static class Runner
+{
+    internal static string Spawn(PlayerControllerB player) => null;
+}

@@ -1,0 +1,6 @@
+namespace Headlamp;
+
+internal static class WornFix
+{
+    internal static void Apply(HeadlampItem lamp) { }
+}
