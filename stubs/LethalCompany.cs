@@ -97,7 +97,7 @@ public class RoundManager : NetworkBehaviour
     public static RoundManager Instance { get; private set; }
 
     // What was made audible, so a host can show it.
-    public readonly List<(Vector3 position, float range, float loudness, bool insideClosedShip)> Noises = new();
+    public List<(Vector3 position, float range, float loudness, bool insideClosedShip)> Noises { get; } = new();
 
     private void Awake() => Instance = this;
 

@@ -495,7 +495,7 @@ namespace UnityEngine
         public float pitch = 1f;
 
         // What was played, so a host can show it: clip, volume and the pitch at the time.
-        public readonly List<(AudioClip clip, float volume, float pitch)> Played = new();
+        public List<(AudioClip clip, float volume, float pitch)> Played { get; } = new();
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => Played.Add((clip, volumeScale, pitch));
     }
 
