@@ -167,7 +167,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public ICollection<ConfigEntryBase> Values => _entries.Values;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
@@ -222,7 +221,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
+            Save();
         }
     }
 

@@ -133,7 +133,7 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Vulkan;
     }
 
-    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61, DontUnloadUnusedAsset = 32 }
+    [Flags] public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
 
 #pragma warning disable 660, 661 // equality is by reference, with destroyed objects equal to null
     public class Object
@@ -243,7 +243,6 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         // Activation wakes what was added while inactive, as in Unity; deactivation disables.
@@ -478,13 +477,10 @@ namespace UnityEngine
         public int anisoLevel = 1;
     }
 
-    public class Texture2D : Texture
+    // Pixels go to the GPU, which isn't here.
+    public class Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : Texture
     {
-        private readonly int _width;
-        private Color[] _pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { _width = width; _pixels = new Color[width * height]; }
-        public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
-        public Color GetPixel(int x, int y) => _pixels[y * _width + x];
+        public void SetPixels(Color[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -520,18 +516,18 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
             hit = new RaycastHit { distance = float.MaxValue };
+            float[] o = { origin.x, origin.y, origin.z }, d = { direction.x, direction.y, direction.z };
             foreach (GameObject g in GameObject.All)
                 foreach (BoxCollider box in g.GetComponents<BoxCollider>())
                 {
                     if (!g.activeInHierarchy || (layerMask & (1 << g.layer)) == 0) continue;
-                    Vector3 c = box.transform.position + box.center, half = Vector3.Scale(box.size, box.transform.lossyScale) * 0.5f;
+                    Vector3 c = box.transform.position + box.center, h = Vector3.Scale(box.size, box.transform.lossyScale) * 0.5f;
+                    float[] lo = { c.x - h.x, c.y - h.y, c.z - h.z }, hi = { c.x + h.x, c.y + h.y, c.z + h.z };
                     float near = 0f, far = maxDistance;
-                    for (int i = 0; i < 3 && near <= far; i++)
+                    for (int i = 0; i < 3; i++)
                     {
-                        float o = i == 0 ? origin.x : i == 1 ? origin.y : origin.z, d = i == 0 ? direction.x : i == 1 ? direction.y : direction.z;
-                        float lo = (i == 0 ? c.x - half.x : i == 1 ? c.y - half.y : c.z - half.z) - o, hi = lo + 2f * (i == 0 ? half.x : i == 1 ? half.y : half.z);
-                        if (MathF.Abs(d) < 1e-9f) { if (lo > 0 || hi < 0) far = -1f; continue; }
-                        float t1 = lo / d, t2 = hi / d;
+                        if (MathF.Abs(d[i]) < 1e-9f) { if (o[i] < lo[i] || o[i] > hi[i]) far = -1f; continue; }
+                        float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                         near = MathF.Max(near, MathF.Min(t1, t2));
                         far = MathF.Min(far, MathF.Max(t1, t2));
                     }
