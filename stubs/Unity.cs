@@ -249,11 +249,10 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (activeSelf == value) return;
-            Component[] below = GetComponentsInChildren<Component>();
+            if (!value && activeInHierarchy)
+                foreach (Behaviour b in GetComponentsInChildren<Behaviour>()) if (b.enabled) Engine.Send(b, "OnDisable");
             activeSelf = value;
             if (value) foreach (Component c in GetComponentsInChildren<Component>()) Engine.Wake(c);
-            else if (transform.parent == null || transform.parent.gameObject.activeInHierarchy)
-                foreach (Behaviour b in below.OfType<Behaviour>()) if (b.enabled) Engine.Send(b, "OnDisable");
         }
 
         internal Component Attach(Component c)
