@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -19,7 +20,8 @@ public abstract class Host : IDisposable
     protected static T Loaded<T>(string guid, params Type[] dependencies) where T : BaseUnityPlugin
     {
         if (Chainloader.PluginInfos.TryGetValue(guid, out PluginInfo info) && info.Instance != null) return (T)info.Instance;
-        foreach (Type d in dependencies) Chainloader.Load(d);
+        foreach (Type d in dependencies)
+            if (!Chainloader.PluginInfos.ContainsKey(d.GetCustomAttribute<BepInPlugin>().GUID)) Chainloader.Load(d);
         return (T)Chainloader.Load(typeof(T));
     }
 
