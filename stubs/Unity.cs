@@ -562,10 +562,14 @@ namespace UnityEngine
     // No bundle is read: every asset is a blank model, a GameObject named after it holding one MeshRenderer.
     public class AssetBundle : Object
     {
-        public static AssetBundle LoadFromStream(Stream stream) => stream != null ? new AssetBundle() : throw new ArgumentNullException(nameof(stream));
+        // A stream-backed bundle reads its assets from the stream, so the stream must stay open until they are loaded.
+        private Stream _stream;
+
+        public static AssetBundle LoadFromStream(Stream stream) => stream != null ? new AssetBundle { _stream = stream } : throw new ArgumentNullException(nameof(stream));
 
         public T LoadAsset<T>(string path) where T : Object
         {
+            if (!_stream.CanRead) return null;
             var model = new GameObject(Path.GetFileNameWithoutExtension(path));
             model.AddComponent<MeshRenderer>();
             return model as T;

@@ -40,13 +40,12 @@ namespace HeadLamp
             Stream prefabReferenceBundle = asm.GetManifestResourceStream(prefabResourceName);
 
             AssetBundle prefabBundle;
-            // The stream is disposed right after the bundle loads.
+            // The bundle reads from the stream, so the stream is disposed only after the prefab loads.
             using (prefabReferenceBundle)
             {
                 prefabBundle = AssetBundle.LoadFromStream(prefabReferenceBundle);
+                fxHeadLampPrefab = prefabBundle.LoadAsset<GameObject>("Assets/CustomAssets/Prefabs/vfx_headlamp.prefab");
             }
-
-            fxHeadLampPrefab = prefabBundle.LoadAsset<GameObject>("Assets/CustomAssets/Prefabs/vfx_headlamp.prefab");
 
             // Unload(false) frees the bundle but keeps the prefab that was already loaded from it.
             prefabBundle.Unload(false);

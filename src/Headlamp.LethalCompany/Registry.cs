@@ -20,9 +20,12 @@ internal static class Registry
     {
         var asm = typeof(Registry).Assembly;
         AssetBundle bundle;
+        GameObject model;
         using (var stream = asm.GetManifestResourceStream(asm.GetManifestResourceNames().Single(n => n.EndsWith("headlamp"))))
+        {
             bundle = AssetBundle.LoadFromStream(stream);
-        GameObject model = bundle.LoadAsset<GameObject>("Assets/Headlamp/Headlamp.prefab");
+            model = bundle.LoadAsset<GameObject>("Assets/Headlamp/Headlamp.prefab");
+        }
         bundle.Unload(false);
 
         Item = ScriptableObject.CreateInstance<Item>();
