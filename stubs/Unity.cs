@@ -559,10 +559,10 @@ namespace UnityEngine
         public void SetBone(HumanBodyBones bone, Transform t) => _bones[bone] = t;
     }
 
-    // No bundle is read: every asset is a blank model, a GameObject named after it holding one MeshRenderer.
+    // No bundle data is parsed: every asset is a blank model, a GameObject named after it holding one MeshRenderer.
     public class AssetBundle : Object
     {
-        // A stream-backed bundle reads its assets from the stream, so the stream must stay open until they are loaded.
+        // As with a stream-backed bundle, assets load only while its stream is open.
         private Stream _stream;
 
         public static AssetBundle LoadFromStream(Stream stream) => stream != null ? new AssetBundle { _stream = stream } : throw new ArgumentNullException(nameof(stream));
