@@ -114,10 +114,10 @@ namespace Headlamp
         {
             // Both settings are clamped here, so out-of-range config values never reach the light.
             float aspect = Mathf.Clamp(Plugin.BeamAspect.Value, 1f, 4f);
-            float vAngle = Mathf.Clamp(Plugin.BeamAngle.Value, 10f, 160f);
+            float width = Mathf.Clamp(Plugin.BeamAngle.Value, 10f, 160f);
 
             // The spot angle handed to HDRP, derived from the configured angle and the aspect ratio.
-            float horizontal = 2f * Mathf.Atan(Mathf.Tan(vAngle * 0.5f * Mathf.Deg2Rad) / aspect) * Mathf.Rad2Deg;
+            float height = 2f * Mathf.Atan(Mathf.Tan(width * 0.5f * Mathf.Deg2Rad) / aspect) * Mathf.Rad2Deg;
 
             var hd = l.GetComponent<HDAdditionalLightData>();
             if (hd != null)
@@ -126,7 +126,7 @@ namespace Headlamp
                 hd.aspectRatio = aspect;
                 // Example: a 90° angle at aspect 2 gives 2 × atan(tan 45° / 2) = 2 × 26.57° ≈
                 // 53.1°.
-                hd.SetSpotAngle(horizontal, 0f);
+                hd.SetSpotAngle(height, 0f);
                 hd.SetCookie(Cookie);
                 hd.lightUnit = LightUnit.Candela;
                 hd.intensity = candela * Plugin.Brightness.Value;
@@ -137,7 +137,7 @@ namespace Headlamp
             }
             else
             {
-                l.spotAngle = vAngle;
+                l.spotAngle = width;
                 l.range = range * Plugin.Range.Value;
             }
 
@@ -371,8 +371,7 @@ namespace Headlamp
             get
             {
                 if (playerHeldBy == null) return false;
-                PlayerControllerB p = playerHeldBy;
-                if (!ReservedPlayerData.allPlayerData.TryGetValue(p, out var data)) return false;
+                if (!ReservedPlayerData.allPlayerData.TryGetValue(playerHeldBy, out var data)) return false;
                 // Must be in the reserved slot and not the selected item, since a selected item
                 // would be in hand.
                 return data.IsItemInReservedItemSlot(this) && data.currentlySelectedItem != this;
