@@ -37,13 +37,13 @@ namespace HeadLamp
             Assembly asm = Assembly.GetExecutingAssembly();
             // Single throws if no embedded resource ends in "headlamp", or if more than one does.
             string prefabResourceName = asm.GetManifestResourceNames().Single(str => str.EndsWith("headlamp"));
-            Stream prefabReferenceBundle = asm.GetManifestResourceStream(prefabResourceName);
+            Stream prefabBundleStream = asm.GetManifestResourceStream(prefabResourceName);
 
             AssetBundle prefabBundle;
             // The bundle reads from the stream, so the stream is disposed only after the prefab loads.
-            using (prefabReferenceBundle)
+            using (prefabBundleStream)
             {
-                prefabBundle = AssetBundle.LoadFromStream(prefabReferenceBundle);
+                prefabBundle = AssetBundle.LoadFromStream(prefabBundleStream);
                 fxHeadLampPrefab = prefabBundle.LoadAsset<GameObject>("Assets/CustomAssets/Prefabs/vfx_headlamp.prefab");
             }
 

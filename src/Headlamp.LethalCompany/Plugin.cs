@@ -16,7 +16,7 @@ namespace Headlamp;
 [BepInDependency("evaisa.lethallib", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("FlipMods.ReservedItemSlotCore", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("com.rune580.LethalCompanyInputUtils", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("zenlebex.lethalcompany.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(MenuHooks.ModMenuGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin
 {
     internal static ManualLogSource Log;
@@ -81,7 +81,7 @@ public class Plugin : BaseUnityPlugin
         FogGlow = Config.Bind("Local", "Fog glow", NewFogGlow,
             "How much the beam lights up the air (the game's fog). The Pro-flashlight uses 0.6, which from a lamp " +
             "at your eyes makes a bright patch in the middle of the view at every distance; 0 = none.");
-        CloseUp = Config.Bind("Local", "Close-up softening", 2f,
+        CloseUp = Config.Bind("Local", "Close-up softening", NewCloseUp,
             "Metres. The beam still gets brighter as you walk up to a wall, but closer than this it brightens more " +
             "gently so the wall doesn't turn into a flat white patch. 0 = off (pure inverse-square).");
         // This must be bound after the settings it migrates and before MigrateConfig reads it.
@@ -108,7 +108,7 @@ public class Plugin : BaseUnityPlugin
         Registry.Load();
         Slot.Register();
         // Menu hooks register only when the optional menu mod is loaded.
-        if (Chainloader.PluginInfos.ContainsKey("zenlebex.lethalcompany.modmenu"))
+        if (Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid))
             MenuHooks.Register();
         Log.LogInfo("Headlamp 0.2.4 loaded (InputUtils " + (InputUtilsLoaded ? "found" : "not found") + ").");
     }
