@@ -39,7 +39,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A1_Load_binds_the_config_shapes_the_spot_light_and_patches_the_player()
+    public void Load_binds_the_config_shapes_the_spot_light_and_patches_the_player()
     {
         string cfg = File.ReadAllText(_plugin.Config.ConfigFilePath);
         Assert.Equal("HeadLamp.cfg", Path.GetFileName(_plugin.Config.ConfigFilePath));
@@ -55,7 +55,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A2_Hotkey_switches_the_lamp_on_the_head_bone_on_and_off()
+    public void Hotkey_switches_the_lamp_on_the_head_bone_on_and_off()
     {
         GameObject sparks = Make("Sparks", HeadLamp.HeadLamp.fxHeadLampPrefab.transform);
         sparks.AddComponent<ParticleSystem>();
@@ -97,7 +97,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A3_Other_players_show_the_lamp_from_the_shared_flag_and_cannot_switch_it()
+    public void Other_players_show_the_lamp_from_the_shared_flag_and_cannot_switch_it()
     {
         Player local = MakePlayer(local: true);
         Player remote = MakePlayer(local: false, zdo: local.GetComponent<ZNetView>().GetZDO(), owner: false);
@@ -113,7 +113,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A4_Death_clears_the_flag_removes_the_lamp_and_blocks_the_hotkey()
+    public void Death_clears_the_flag_removes_the_lamp_and_blocks_the_hotkey()
     {
         Player player = MakePlayer(local: true);
         Press(KeyCode.BackQuote);
@@ -126,7 +126,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A5_Setting_changes_and_server_sync_reach_live_lamps()
+    public void Setting_changes_and_server_sync_reach_live_lamps()
     {
         Player player = MakePlayer(local: true);
         Press(KeyCode.BackQuote);
@@ -175,7 +175,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A6_Headless_process_toggles_the_flag_without_a_lamp_object()
+    public void Headless_process_toggles_the_flag_without_a_lamp_object()
     {
         Player player = MakePlayer(local: true);
         SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
@@ -189,7 +189,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A7_Unload_removes_the_patches_and_every_lamp()
+    public void Unload_removes_the_patches_and_every_lamp()
     {
         Player player = MakePlayer(local: true);
         Press(KeyCode.BackQuote);
@@ -203,7 +203,7 @@ public class HeadLampTests : Host
     }
 
     [Fact]
-    public void A8_FxDestroyer_removes_its_object_through_ZNetScene()
+    public void FxDestroyer_removes_its_object_through_ZNetScene()
     {
         Make("Scene").AddComponent<ZNetScene>();
         GameObject fx = Make("Fx");

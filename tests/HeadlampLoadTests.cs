@@ -16,7 +16,7 @@ using Xunit;
 public class HeadlampLoadTests : Lethal
 {
     [Fact]
-    public void B1_Load_writes_every_default_and_registers_item_slot_and_menu()
+    public void Load_writes_every_default_and_registers_item_slot_and_menu()
     {
         var fields = new JsonSerializerOptions { IncludeFields = true };
         string cfg = File.ReadAllText(plugin.Config.ConfigFilePath);
@@ -35,7 +35,7 @@ public class HeadlampLoadTests : Lethal
     }
 
     [Fact]
-    public void B2_Migration_moves_old_defaults_once_and_keeps_user_values()
+    public void Migration_moves_old_defaults_once_and_keeps_user_values()
     {
         Assert.Equal((0.35f, 1.25f, 100f), (Plugin.Brightness.Value, Plugin.Range.Value, Plugin.BeamAngle.Value));
         var version = (ConfigEntry<int>)typeof(Plugin).GetField("ConfigVersion", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -55,7 +55,7 @@ public class HeadlampLoadTests : Lethal
     }
 
     [Fact]
-    public void B3_Store_item_and_the_beam_cloned_from_the_Pro_flashlight()
+    public void Store_item_and_the_beam_cloned_from_the_Pro_flashlight()
     {
         Assert.Equal(35, Items.shopItems.Single(s => s.item == Registry.Item).price);
         Plugin.Price.Value = 50;
@@ -100,7 +100,7 @@ public class HeadlampLoadTests : Lethal
         Assert.Equal(expected, HeadlampItem.Falloff(r), 2);
 
     [Fact]
-    public void B4_Reserved_slot_is_registered_and_its_lamp_is_found_first()
+    public void Reserved_slot_is_registered_and_its_lamp_is_found_first()
     {
         Assert.Equal(("Headlamp", -20, PlayerBone.Head), (Slot.Data.slotName, Slot.Data.slotPriority, Slot.Item.holsteredParentBone));
         Assert.Equal((HolsterFit.Position, HolsterFit.Rotation), (Slot.Item.holsteredPositionOffset, Slot.Item.holsteredRotationOffset));

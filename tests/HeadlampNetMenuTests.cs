@@ -16,7 +16,7 @@ using Xunit;
 public class HeadlampNetMenuTests : Lethal
 {
     [Fact]
-    public void B11_Sync_host_sends_price_minutes_and_lit_ids_and_the_client_applies_them()
+    public void Sync_host_sends_price_minutes_and_lit_ids_and_the_client_applies_them()
     {
         var host = new NetworkManager(0);
         var client = new NetworkManager(1);
@@ -66,7 +66,7 @@ public class HeadlampNetMenuTests : Lethal
     }
 
     [Fact]
-    public void B12_Menu_tab_holds_spawn_toggle_key_and_setting_rows_that_answer()
+    public void Menu_tab_holds_spawn_toggle_key_and_setting_rows_that_answer()
     {
         List<Row> rows = MenuApi.Rows("Headlamp");
         Assert.Equal(new[] { "Spawn headlamp", "Headlamp", "Headlamp key", "Store price", "Battery minutes", "Brightness", "Range",
@@ -148,7 +148,7 @@ public class HeadlampNetMenuTests : Lethal
         Assert.Equal(name, typeof(MenuHooks).GetMethod("KeyName", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { path }));
 
     [Fact]
-    public void B13_Spawn_puts_a_lamp_off_at_full_charge_at_the_player_that_the_key_switches()
+    public void Spawn_puts_a_lamp_off_at_full_charge_at_the_player_that_the_key_switches()
     {
         PlayerControllerB p = MakePlayer();
         p.transform.position = new Vector3(3f, 0f, 4f);

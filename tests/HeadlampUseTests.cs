@@ -30,7 +30,7 @@ public class HeadlampUseTests : Lethal
     private static bool Near(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 1e-4f;
 
     [Fact]
-    public void B5_Toggle_key_switches_the_lamp_through_its_own_use_with_a_click_and_a_noise()
+    public void Toggle_key_switches_the_lamp_through_its_own_use_with_a_click_and_a_noise()
     {
         HeadlampItem lamp = Worn();
         PressH();
@@ -101,7 +101,7 @@ public class HeadlampUseTests : Lethal
     }
 
     [Fact]
-    public void B6_Battery_drains_in_Battery_minutes_flickers_below_a_tenth_then_goes_dead()
+    public void Battery_drains_in_Battery_minutes_flickers_below_a_tenth_then_goes_dead()
     {
         HeadlampItem lamp = Worn();
         PressH();
@@ -128,7 +128,7 @@ public class HeadlampUseTests : Lethal
     }
 
     [Fact]
-    public void B7_First_person_beam_follows_the_camera_and_own_shadows_move_to_layer_3()
+    public void First_person_beam_follows_the_camera_and_own_shadows_move_to_layer_3()
     {
         HeadlampItem lamp = Worn();
         Renderer Shadow(string name, Transform parent, int layer = 0)
@@ -187,7 +187,7 @@ public class HeadlampUseTests : Lethal
     }
 
     [Fact]
-    public void B8_A_wall_close_ahead_dims_the_beam_gently_and_softening_0_05_turns_it_off()
+    public void A_wall_close_ahead_dims_the_beam_gently_and_softening_0_05_turns_it_off()
     {
         StartRound(MakePlayer());
         HeadlampItem lamp = NewLamp();
@@ -215,7 +215,7 @@ public class HeadlampUseTests : Lethal
     }
 
     [Fact]
-    public void B9_Beam_settings_reapply_to_every_lamp_and_the_prefab_at_once_others_do_not()
+    public void Beam_settings_reapply_to_every_lamp_and_the_prefab_at_once_others_do_not()
     {
         StartRound(MakePlayer());
         HeadlampItem lamp = NewLamp();
@@ -241,7 +241,7 @@ public class HeadlampUseTests : Lethal
     }
 
     [Fact]
-    public void B10_Worn_lamp_sits_on_the_head_bone_and_shows_while_the_hand_and_floor_stay_the_games()
+    public void Worn_lamp_sits_on_the_head_bone_and_shows_while_the_hand_and_floor_stay_the_games()
     {
         HeadlampItem lamp = Worn();
         Transform head = _player.transform.Find("spine.003").Find("spine.004");
